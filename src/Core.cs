@@ -36,10 +36,11 @@ namespace DotaLink
     public sealed class CabinetApi : IDisposable
     {
         /// <summary>
-        /// Both entries end with a slash, so the relative rooms/... path built in Call is appended
-        /// beneath the api segment instead of replacing it.
+        /// Every entry, the two defaults or those that DOTALINK_CABINET lists with spaces between,
+        /// ends with a slash, so the relative rooms/... path built in Call is appended beneath the
+        /// api segment instead of replacing it.
         /// </summary>
-        static readonly string[] Servers = { "https://cabinet.example/api/", "https://mirror.cabinet.example/api/" };
+        static readonly string[] Servers = Environment.GetEnvironmentVariable("DOTALINK_CABINET") is string list && list.Trim() != "" ? list.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries) : new[] { "https://cabinet.example/api/", "https://mirror.cabinet.example/api/" };
         readonly HttpClient http;
         /// <summary>
         /// Index into Servers of the last server that returned a success status. It changes only
