@@ -1,7 +1,8 @@
 #!/usr/bin/env python3
 """Stand-in for the web cabinet's room service, written from what DotaLink's CabinetApi.Call and
 MainWindow (Bind, Resume, Sync, Poll, Disconnect) send and read. It is not the website: it has no
-pages or accounts. A room has two members, host and guest, each with its own 64-hex token.
+pages or accounts. A room has two members, host and guest, each with its own 64-hex token. Instances that share the
+rooms file (one in each network namespace) serve the same rooms.
 
   python3 stubs/cabinet.py serve [--port 8470] [--rooms FILE]
       answers GET /api/rooms/{room} and POST /api/rooms/{room}/device|network|close on 127.0.0.1
@@ -10,21 +11,29 @@ pages or accounts. A room has two members, host and guest, each with its own 64-
 
 Point DotaLink at it with DOTALINK_CABINET=http://127.0.0.1:8470/api/.
 """
-import argparse, json, os, re, secrets, tempfile, threading, time
+import argparse, contextlib, fcntl, json, os, re, secrets, tempfile, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 ONLINE_SECONDS = 15  # a member counts as clientOnline this long after its last request
 
 parser = argparse.ArgumentParser(description="cabinet stand-in for DotaLink")
 parser.add_argument("command", choices=["serve", "open"])
-parser.add_argument("--rooms", default=os.path.expanduser("~/.dotalink-cabinet.json"), help="file that keeps the rooms")
+parser.add_argument("--rooms", default="/var/lib/cabinet-standin/rooms.json", help="file that keeps the rooms, may be shared")
 parser.add_argument("--port", type=int, default=8470)
 parser.add_argument("--title", default="Комната для DotA")
 parser.add_argument("--host-nick", default="Хозяин")
 parser.add_argument("--guest-nick", default="Гость")
 parser.add_argument("--hours", type=float, default=24)
 args = parser.parse_args()
-lock = threading.Lock()
+os.makedirs(os.path.dirname(os.path.abspath(args.rooms)), exist_ok=True)
+
+
+@contextlib.contextmanager
+def locked():
+    """Serializes the changes of every thread and every instance that shares the rooms file."""
+    with open(args.rooms + ".lock", "a") as f:
+        fcntl.flock(f, fcntl.LOCK_EX)
+        yield
 
 
 def load():
@@ -76,7 +85,7 @@ class Handler(BaseHTTPRequestHandler):
             body = json.loads(self.rfile.read(length).decode() or "{}")
         except ValueError:
             return self.answer(400, {"error": "body is not JSON"})
-        with lock:
+        with locked():
             rooms = load()
             room = rooms.get(m.group(1))
             if room is None:
@@ -118,9 +127,10 @@ if args.command == "open":
     member = lambda nick: {"token": secrets.token_hex(32), "nick": nick, "node": "", "status": "", "seen": 0}
     room = {"title": args.title, "expiresAt": now_ms() + int(args.hours * 3600000), "closed": False,
             "networkId": "", "subnet": "", "host": member(args.host_nick), "guest": member(args.guest_nick)}
-    rooms = load()
-    rooms[room_id] = room
-    save(rooms)
+    with locked():
+        rooms = load()
+        rooms[room_id] = room
+        save(rooms)
     for role in ("host", "guest"):
         token = room[role]["token"]
         print(role + "-code DLP2-%s-%s" % (room_id, token))
