@@ -68,6 +68,9 @@ def view(room, role):
 
 
 class Handler(BaseHTTPRequestHandler):
+    def log_message(self, *args):
+        pass
+
     def answer(self, code, value):
         body = json.dumps(value, ensure_ascii=False).encode()
         self.send_response(code)

@@ -82,6 +82,9 @@ def joined_status(nwid):
 
 
 class Handler(BaseHTTPRequestHandler):
+    def log_message(self, *args):
+        pass
+
     def answer(self, code, value):
         body = json.dumps(value).encode()
         self.send_response(code)
