@@ -145,8 +145,9 @@ namespace DotaLink {
           // Disposal happens only after Disconnect succeeds; on failure these objects stay alive
           // so closing can be tried again.
           bridge?.Dispose(); api?.Dispose(); cabinet.Dispose();
-          // BeginInvoke defers Close until this handler has returned.
-          BeginInvoke((Action)Close);
+          // BeginInvoke defers Close until this handler has returned. The form is enabled again
+          // first: Mono ignores Close on a disabled form.
+          Enabled=true; BeginInvoke((Action)Close);
         } catch(Exception x){Enabled=true;exitRequested=false;lastProblem=x.Message;Note("Не удалось отключить сеть: "+x.Message);
           MessageBox.Show(this,"Не удалось завершить отключение: "+x.Message+"\nМожно повторить закрытие. Сведения о комнате сохранены.","DotaLink",MessageBoxButtons.OK,MessageBoxIcon.Exclamation);
           timer.Start();}

@@ -20,7 +20,8 @@ namespace DotaLink.Tests
 {
     /// <summary>
     /// Starts the stand-ins from stubs/ once, before any test touches the program: Xvfb when no
-    /// display is set, the ZeroTier stand-in on 127.0.0.1:9993 that puts game addresses on lo, the
+    /// display is set, the ZeroTier stand-in on 127.0.0.1:9993 and the friend's on 127.0.0.2:9993, which put game
+    /// addresses on lo, the
     /// cabinet on 127.0.0.1:8470 (DOTALINK_CABINET names it, then an address where nothing
     /// listens), netsh.exe on PATH with its own rules file, and a fresh data folder for the saved
     /// session. The README's test command runs the tests in network and process namespaces of their
@@ -31,7 +32,7 @@ namespace DotaLink.Tests
         public static readonly string Root = FindRoot(), Temp = Path.Combine(Path.GetTempPath(), "dotalink-tests-" + Guid.NewGuid().ToString("N"));
         public static string Rules => Path.Combine(Temp, "netsh-rules");
         public static string Controller => Path.Combine(Temp, "controller");
-        public static string Node;
+        public static string Node, Friend;
 
         static string FindRoot()
         {
@@ -56,7 +57,11 @@ namespace DotaLink.Tests
             Python("zerotier.py", "--home " + Path.Combine(Temp, "zt") + " --controller " + Controller + " --interface lo");
             Python("cabinet.py", "serve --port 8470 --rooms " + Path.Combine(Temp, "rooms.json"));
             WaitPort("127.0.0.1", 9993); WaitPort("127.0.0.1", 8470);
-            Node = ZeroTier.Node("127.0.0.1");
+            // The friend's computer: a second node on 127.0.0.2 that shares the controller and, once
+            // the first has written it, the token file.
+            Python("zerotier.py", "--home " + Path.Combine(Temp, "friend") + " --controller " + Controller + " --interface lo --bind 127.0.0.2");
+            WaitPort("127.0.0.2", 9993);
+            Node = ZeroTier.Node("127.0.0.1"); Friend = ZeroTier.Node("127.0.0.2");
         }
 
         public static Process Start(string file, string args, bool output = false)
@@ -107,23 +112,37 @@ namespace DotaLink.Tests
     }
 
     /// <summary>
-    /// Runs Program.Main with the given arguments on a thread of its own, as a user starts
+    /// Runs Program.Main with the given arguments on the tests' UI thread, as a user starts
     /// DotaLink, and reaches into the window that it opens.
     /// </summary>
     sealed class App
     {
         public readonly MainWindow Window;
-        readonly Thread thread;
-        App(Thread thread, MainWindow window) { this.thread = thread; Window = window; }
+        readonly ManualResetEventSlim ended;
+        App(MainWindow window, ManualResetEventSlim ended) { Window = window; this.ended = ended; }
+        // Mono resumes a form's awaits only on the first thread that ran a message loop, so every
+        // run of Program.Main takes its turn on this one.
+        static readonly System.Collections.Concurrent.BlockingCollection<Action> runs = new System.Collections.Concurrent.BlockingCollection<Action>();
+        static App()
+        {
+            var ui = new Thread(() => { foreach (var run in runs.GetConsumingEnumerable()) run(); });
+            ui.SetApartmentState(ApartmentState.STA); ui.IsBackground = true; ui.Start();
+        }
 
         public static App Start(params string[] args)
         {
             var main = typeof(MainWindow).Assembly.GetType("DotaLink.Program").GetMethod("Main", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
-            var thread = new Thread(() => main.Invoke(null, new object[] { args }));
-            thread.SetApartmentState(ApartmentState.STA); thread.IsBackground = true; thread.Start();
+            var ended = new ManualResetEventSlim();
+            runs.Add(() =>
+            {
+                try { main.Invoke(null, new object[] { args }); }
+                // Main keeps its mutex until the process ends, which frees it; this thread goes on.
+                finally { try { using (var mutex = Mutex.OpenExisting(@"Local\DotaLink-Desktop-v1")) mutex.ReleaseMutex(); } catch { } ended.Set(); }
+            });
             MainWindow window = null;
-            Stands.Until(() => (window = Forms().OfType<MainWindow>().FirstOrDefault(w => w.IsHandleCreated)) != null);
-            return new App(thread, window);
+            try { Stands.Until(() => (window = Forms().OfType<MainWindow>().FirstOrDefault(w => w.IsHandleCreated)) != null); }
+            catch (TimeoutException) { throw new TimeoutException("no window; open: " + string.Join(", ", Forms().Select(f => f.GetType().Name + " " + f.Text + " " + f.IsHandleCreated))); }
+            return new App(window, ended);
         }
 
         static Form[] Forms() { try { return Application.OpenForms.Cast<Form>().ToArray(); } catch (InvalidOperationException) { return new Form[0]; } }
@@ -160,6 +179,6 @@ namespace DotaLink.Tests
             return text;
         }
         public void Close() { Ui(() => Window.Close()); }
-        public bool Exited(int seconds = 20) => thread.Join(seconds * 1000);
+        public bool Exited(int seconds = 20) => ended.Wait(seconds * 1000);
     }
 }

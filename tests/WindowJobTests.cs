@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+namespace DotaLink.Tests
+{
+    /// <summary>
+    /// The jobs of shared/NOTES.md, run as a user runs them: Program.Main opens the window on the
+    /// Xvfb display, against the stand-ins, and the friend's computer is the ZeroTier stand-in on
+    /// 127.0.0.2 with the friend's cabinet token.
+    /// </summary>
+    public class WindowJobTests : IDisposable
+    {
+        public WindowJobTests() { SessionStore.Clear(); File.Delete(Path.Combine(SessionStore.Folder, "game-path.txt")); }
+        public void Dispose() { SessionStore.Clear(); }
+
+        static async Task<Dictionary<string, object>> Cabinet(string room, string token, string action = "", object data = null)
+        {
+            using (var cabinet = new CabinetApi()) return await cabinet.Call(room, token, action, data);
+        }
+        static Dictionary<string, object> Member(string nwid, string node)
+        {
+            var network = Json.Read<Dictionary<string, object>>(File.ReadAllText(Path.Combine(Stands.Controller, nwid + ".json")));
+            var members = (Dictionary<string, object>)network["members"];
+            return members.ContainsKey(node) ? (Dictionary<string, object>)members[node] : null;
+        }
+        static string Address(Dictionary<string, object> member) => member == null ? null : string.Join(" ", ((System.Collections.IEnumerable)member["ipAssignments"]).Cast<object>());
+
+        [Fact]
+        public void StartRegistersTheLinkSchemeAndShowsTheGamePathAndService()
+        {
+            Directory.CreateDirectory(SessionStore.Folder);
+            File.WriteAllText(Path.Combine(SessionStore.Folder, "game-path.txt"), "/games/Warcraft III/war3.exe");
+            var app = App.Start();
+            app.WaitText("serviceLabel", "✓ ZeroTier One · в сети");
+            Assert.Equal("/games/Warcraft III/war3.exe", app.Text("pathBox"));
+            using (var command = Registry.CurrentUser.OpenSubKey(@"Software\Classes\dotalink\shell\open\command"))
+                Assert.Equal("\"" + Application.ExecutablePath + "\" \"%1\"", command.GetValue(""));
+            app.Close();
+            Assert.True(app.Exited());
+        }
+
+        [Fact]
+        public async Task HostLinkBuildsTheNetworkLetsTheFriendInAndEndRoomTearsItDown()
+        {
+            var room = Stands.OpenRoom("Комната хозяина");
+            var app = App.Start("dotalink://connect/" + room.Id + "/" + room.Host + "/");
+            app.WaitText("roomTitle", "Комната хозяина");
+            var session = SessionStore.Load();
+            Assert.Equal(("host", room.Id, "Комната хозяина"), (session.Mode, session.RoomId, session.RoomName));
+            app.WaitText("networkLabel", "✓ Твой компьютер подключён · ");
+            session = SessionStore.Load();
+            Assert.StartsWith(Stands.Node, session.NetworkId);
+            Assert.Equal(session.HostIP, Address(Member(session.NetworkId, Stands.Node)));
+            Assert.Equal(3, Stands.FirewallRules().Count(r => r.Contains(session.NetworkId)));
+            var seen = await Cabinet(room.Id, room.Guest, "device", new { node = Stands.Friend, status = "connecting" });
+            Assert.Equal((session.NetworkId, session.Subnet), (Json.Str(seen, "networkId"), Json.Str(seen, "subnet")));
+            Stands.Until(() => Address(Member(session.NetworkId, Stands.Friend)) == session.GuestIP);
+            Assert.Equal("OK", Json.Str(ZeroTier.Call("127.0.0.2", "/network/" + session.NetworkId, "POST", new { }), "status"));
+            await Cabinet(room.Id, room.Guest, "device", new { node = Stands.Friend, status = "ready" });
+            app.WaitText("friendLabel", "компьютер подключён");
+
+            app.Click(app.Window, "Завершить комнату");
+            Assert.Equal("Завершить комнату для обоих игроков? Текущая игра отключится.", app.Answer("Yes"));
+            app.WaitText("networkLabel", "1   Сеть отключена");
+            Assert.False(Stands.NetworkExists(session.NetworkId));
+            Assert.Empty(Stands.FirewallRules());
+            Assert.Null(SessionStore.Load());
+            Assert.Equal(true, (await Cabinet(room.Id, room.Guest))["closed"]);
+            app.Close();
+            Assert.True(app.Exited());
+        }
+    }
+}
