@@ -178,7 +178,8 @@ namespace DotaLink.Tests
             Stands.Until(() => !Ui(() => box.Visible));
             return text;
         }
-        public void Close() { Ui(() => Window.Close()); }
+        // Posted, not waited for: closing may ask first.
+        public void Close() => Window.BeginInvoke((Action)Window.Close);
         public bool Exited(int seconds = 20) => ended.Wait(seconds * 1000);
     }
 }

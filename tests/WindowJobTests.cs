@@ -75,5 +75,46 @@ namespace DotaLink.Tests
             app.Close();
             Assert.True(app.Exited());
         }
+
+        [Fact]
+        public async Task GuestLinkJoinsTheFriendsNetworkBridgesTheGameLaunchesItAndClosingTearsDown()
+        {
+            var room = Stands.OpenRoom("Комната гостя");
+            string nwid = Json.Str(ZeroTier.Call("127.0.0.2", "/controller/network/" + Stands.Friend + "______", "POST", new { }), "id"), subnet = "10.201.9";
+            ZeroTier.Call("127.0.0.2", "/controller/network/" + nwid + "/member/" + Stands.Friend, "POST", new { authorized = true, ipAssignments = new[] { subnet + ".1" } });
+            await Cabinet(room.Id, room.Host, "network", new { networkId = nwid, subnet });
+            string game = Path.Combine(Stands.Temp, "Warcraft III");
+            Directory.CreateDirectory(game);
+            File.Copy(Path.Combine(Stands.Root, "stubs", "war3", "war3.exe"), Path.Combine(game, "war3.exe"), true);
+            Directory.CreateDirectory(SessionStore.Folder);
+            File.WriteAllText(Path.Combine(SessionStore.Folder, "game-path.txt"), Path.Combine(game, "war3.exe"));
+            var app = App.Start("DLP2-" + room.Id + "-" + room.Guest);
+            app.WaitText("networkLabel", "ZeroTier ожидает разрешения хозяина комнаты.");
+            Assert.Equal(("guest", nwid, subnet), (SessionStore.Load().Mode, SessionStore.Load().NetworkId, SessionStore.Load().Subnet));
+            Assert.False(app.Ui(() => app.Field<Button>("launch").Enabled));
+            // The friend lets the guest's node in, as its host round does, and joins.
+            Stands.Until(() => Json.Str((Dictionary<string, object>)Cabinet(room.Id, room.Host).Result["guest"], "node") == Stands.Node);
+            ZeroTier.Call("127.0.0.2", "/controller/network/" + nwid + "/member/" + Stands.Node, "POST", new { authorized = true, ipAssignments = new[] { subnet + ".2" } });
+            ZeroTier.Call("127.0.0.2", "/network/" + nwid, "POST", new { });
+            app.WaitText("networkLabel", "✓ Твой компьютер подключён · " + subnet + ".2");
+
+            var host = Stands.Python("warcraft.py", "host --address " + subnet + ".1 --name \"Bridge DotA\"", true);
+            var guest = Stands.Python("warcraft.py", "guest --timeout 20", true);
+            string played = guest.StandardOutput.ReadToEnd();
+            host.Kill();
+            Assert.Contains("guest: game 'Bridge DotA' on port ", played);
+            Assert.Contains("guest: echo ", played);
+
+            app.Click("launch");
+            Stands.Until(() => File.Exists(Path.Combine(game, "war3.log")));
+
+            app.Close();
+            Assert.Equal("Закрыть DotaLink и завершить комнату? Игра отключится.", app.Answer("Yes"));
+            Assert.True(app.Exited());
+            using (var api = new LocalApi()) Assert.Empty(await api.Call("/network/" + nwid, missingOk: true));
+            Assert.Equal(true, (await Cabinet(room.Id, room.Host))["closed"]);
+            Assert.Null(SessionStore.Load());
+            ZeroTier.Call("127.0.0.2", "/network/" + nwid, "DELETE");
+        }
     }
 }
