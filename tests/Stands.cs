@@ -178,8 +178,9 @@ namespace DotaLink.Tests
             Stands.Until(() => !Ui(() => box.Visible));
             return text;
         }
-        // Posted, not waited for: closing may ask first.
-        public void Close() => Window.BeginInvoke((Action)Window.Close);
+        // Posted, not waited for: closing may ask first. Mono ignores Close while a dialog that
+        // has just closed still holds the window disabled.
+        public void Close() { Stands.Until(() => Ui(() => Window.Enabled)); Window.BeginInvoke((Action)Window.Close); }
         public bool Exited(int seconds = 20) => ended.Wait(seconds * 1000);
     }
 }

@@ -116,5 +116,85 @@ namespace DotaLink.Tests
             Assert.Null(SessionStore.Load());
             ZeroTier.Call("127.0.0.2", "/network/" + nwid, "DELETE");
         }
+
+        [Fact]
+        public async Task PastedCodeBindsAfterRefusingAMalformedCodeAndAClosedRoom()
+        {
+            var closed = Stands.OpenRoom();
+            await Cabinet(closed.Id, closed.Host, "close", new { });
+            var room = Stands.OpenRoom("Комната по коду");
+            var app = App.Start();
+            app.WaitText("serviceLabel", "✓ ZeroTier One · в сети");
+            string Paste(string code) { app.Ui(() => app.Field<TextBox>("codeBox").Text = code); app.Click("connect"); return app.Answer("OK"); }
+            Assert.StartsWith("Открой свою комнату на cabinet.example", Paste("DLP2-" + room.Id));
+            Assert.Equal("Комната уже закрыта. Создай новую в кабинете.", Paste("DLP2-" + closed.Id + "-" + closed.Guest));
+            app.Ui(() => app.Field<TextBox>("codeBox").Text = " DLP2-" + room.Id + "-" + room.Guest + " ");
+            app.Click("connect");
+            app.WaitText("networkLabel", "1   Ждём, когда хозяин откроет DotaLink");
+            Assert.Equal("Комната по коду", app.Text("roomTitle"));
+            Assert.Equal(room.Id, SessionStore.Load().RoomId);
+            app.Close(); app.Answer("Yes");
+            Assert.True(app.Exited());
+        }
+
+        [Fact]
+        public void SavedSessionIsResumedAndRetryResumesItOrAsksForARoom()
+        {
+            var room = Stands.OpenRoom("Сохранённая комната");
+            SessionStore.Save(new SavedSession { Mode = "guest", RoomId = room.Id, MemberToken = room.Guest, RoomName = "Сохранённая комната", Nick = "Гость", Expires = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeMilliseconds() });
+            var app = App.Start();
+            app.WaitText("networkLabel", "1   Ждём, когда хозяин откроет DotaLink");
+            Assert.Equal(("Сохранённая комната", "Гость · Гость"), (app.Text("roomTitle"), app.Text("identity")));
+            app.Ui(() => app.Field<Label>("networkLabel").Text = "");
+            app.Click("retry");
+            app.WaitText("networkLabel", "1   Ждём, когда хозяин откроет DotaLink");
+            app.Close(); app.Answer("Yes");
+            Assert.True(app.Exited());
+            app = App.Start();
+            app.WaitText("serviceLabel", "✓ ZeroTier One · в сети");
+            app.Click("retry");
+            app.WaitText("statusLabel", "Открой комнату в кабинете и нажми «Открыть DotaLink» или вставь личный код.");
+            app.Close();
+            Assert.True(app.Exited());
+        }
+
+        [Fact]
+        public void ARoomClosedByTheFriendOrExpiredIsTornDownLocally()
+        {
+            var room = Stands.OpenRoom();
+            var app = App.Start("DLP2-" + room.Id + "-" + room.Host);
+            app.WaitText("networkLabel", "✓ Твой компьютер подключён · ");
+            string nwid = SessionStore.Load().NetworkId;
+            Cabinet(room.Id, room.Guest, "close", new { }).Wait();
+            app.WaitText("statusLabel", "Комната завершена. Можно создать новую в кабинете.");
+            Assert.False(Stands.NetworkExists(nwid));
+            Assert.Empty(Stands.FirewallRules());
+            Assert.Null(SessionStore.Load());
+            app.Close();
+            Assert.True(app.Exited());
+            var brief = Stands.OpenRoom(hours: 0.002);
+            app = App.Start("DLP2-" + brief.Id + "-" + brief.Guest);
+            app.WaitText("statusLabel", "Комната истекла. Создай новую в кабинете.");
+            Assert.Null(SessionStore.Load());
+            app.Close();
+            Assert.True(app.Exited());
+        }
+
+        [Fact]
+        public void DiagnosticsShowsTheReportAndCopiesIt()
+        {
+            var app = App.Start();
+            app.WaitText("serviceLabel", "✓ ZeroTier One · в сети");
+            app.Click(app.Window, "Диагностика");
+            var dialog = app.Dialog();
+            string report = app.Ui(() => App.All(dialog).OfType<TextBox>().Single().Text);
+            Assert.StartsWith("DotaLink 0.2.3\r\nРоль: нет комнаты\r\n✓ ZeroTier One · в сети\r\nОтвет игровой сети ещё не получен.\r\nКабинет: ", report);
+            app.Click(dialog, "Копировать диагностику");
+            Stands.Until(() => app.Ui(() => Clipboard.GetText()) == report);
+            app.Click(dialog, "Закрыть");
+            Stands.Until(() => !app.Ui(() => dialog.Visible));
+            app.Close();
+            Assert.True(app.Exited());
+        }
     }
 }
