@@ -196,5 +196,24 @@ namespace DotaLink.Tests
             app.Close();
             Assert.True(app.Exited());
         }
+
+        [Fact]
+        public void ChooseGameKeepsThePathInGamePathTxtAndTheSession()
+        {
+            var room = Stands.OpenRoom();
+            var app = App.Start("DLP2-" + room.Id + "-" + room.Guest);
+            app.WaitText("networkLabel", "1   Ждём, когда хозяин откроет DotaLink");
+            string exe = Path.Combine(Stands.Root, "stubs", "war3", "war3.exe");
+            app.Click(app.Window, "Выбрать игру");
+            var dialog = app.Dialog();
+            app.Ui(() => App.All(dialog).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = exe);
+            app.Click(dialog, "Open");
+            app.WaitText("statusLabel", "Выбрана игра");
+            Assert.Equal(exe, app.Text("pathBox"));
+            Assert.Equal(exe, File.ReadAllText(Path.Combine(SessionStore.Folder, "game-path.txt")));
+            Assert.Equal(exe, SessionStore.Load().GamePath);
+            app.Close(); app.Answer("Yes");
+            Assert.True(app.Exited());
+        }
     }
 }
