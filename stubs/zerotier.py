@@ -88,6 +88,8 @@ class Handler(BaseHTTPRequestHandler):
     def answer(self, code, value):
         body = json.dumps(value).encode()
         self.send_response(code)
+        # Each connection ends after one answer; saying so keeps Mono's HttpClient from reusing it.
+        self.send_header("Connection", "close")
         self.send_header("Content-Type", "application/json")
         self.send_header("Content-Length", str(len(body)))
         self.end_headers()

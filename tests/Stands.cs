@@ -151,8 +151,9 @@ namespace DotaLink.Tests
         public void Ui(Action f) => Window.Invoke(f);
         public T Field<T>(string name) => Ui(() => (T)typeof(MainWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Window));
         public string Text(string label) => Ui(() => Field<Control>(label).Text);
-        // Posted, not waited for: a click may open a modal dialog.
-        public void Click(string button) => Window.BeginInvoke((Action)(() => Field<Button>(button).PerformClick()));
+        // Posted, not waited for: a click may open a modal dialog. A button clicks only once it
+        // and the window are enabled again after an action or a dialog.
+        public void Click(string button) { Stands.Until(() => Ui(() => Field<Button>(button).Enabled)); Window.BeginInvoke((Action)(() => Field<Button>(button).PerformClick())); }
         public void Click(Control parent, string text) => Window.BeginInvoke((Action)(() => All(parent).OfType<Button>().First(b => b.Text == text).PerformClick()));
         public void WaitText(string label, string part, int seconds = 20)
         {

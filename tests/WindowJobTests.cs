@@ -192,7 +192,9 @@ namespace DotaLink.Tests
             app.Click(dialog, "Копировать диагностику");
             Stands.Until(() => app.Ui(() => Clipboard.GetText()) == report);
             app.Click(dialog, "Закрыть");
-            Stands.Until(() => !app.Ui(() => dialog.Visible));
+            // The window disposes the dialog once ShowDialog has returned; closing the window
+            // before that leaves Mono's message loop running.
+            Stands.Until(() => dialog.IsDisposed);
             app.Close();
             Assert.True(app.Exited());
         }
