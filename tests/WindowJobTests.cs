@@ -90,7 +90,8 @@ namespace DotaLink.Tests
             File.WriteAllText(Path.Combine(SessionStore.Folder, "game-path.txt"), Path.Combine(game, "war3.exe"));
             var app = App.Start("DLP2-" + room.Id + "-" + room.Guest);
             app.WaitText("networkLabel", "ZeroTier ожидает разрешения хозяина комнаты.");
-            Assert.Equal(("guest", nwid, subnet), (SessionStore.Load().Mode, SessionStore.Load().NetworkId, SessionStore.Load().Subnet));
+            var session = SessionStore.Load();
+            Assert.Equal(("guest", nwid, subnet), (session.Mode, session.NetworkId, session.Subnet));
             Assert.False(app.Ui(() => app.Field<Button>("launch").Enabled));
             // The friend lets the guest's node in, as its host round does, and joins.
             Stands.Until(() => Json.Str((Dictionary<string, object>)Cabinet(room.Id, room.Host).Result["guest"], "node") == Stands.Node);
@@ -125,11 +126,11 @@ namespace DotaLink.Tests
             var room = Stands.OpenRoom("Комната по коду");
             var app = App.Start();
             app.WaitText("serviceLabel", "✓ ZeroTier One · в сети");
-            string Paste(string code) { app.Ui(() => app.Field<TextBox>("codeBox").Text = code); app.Click("connect"); return app.Answer("OK"); }
+            void Enter(string code) { app.Ui(() => app.Field<TextBox>("codeBox").Text = code); app.Click("connect"); }
+            string Paste(string code) { Enter(code); return app.Answer("OK"); }
             Assert.StartsWith("Открой свою комнату на cabinet.example", Paste("DLP2-" + room.Id));
             Assert.Equal("Комната уже закрыта. Создай новую в кабинете.", Paste("DLP2-" + closed.Id + "-" + closed.Guest));
-            app.Ui(() => app.Field<TextBox>("codeBox").Text = " DLP2-" + room.Id + "-" + room.Guest + " ");
-            app.Click("connect");
+            Enter(" DLP2-" + room.Id + "-" + room.Guest + " ");
             app.WaitText("networkLabel", "1   Ждём, когда хозяин откроет DotaLink");
             Assert.Equal("Комната по коду", app.Text("roomTitle"));
             Assert.Equal(room.Id, SessionStore.Load().RoomId);
@@ -159,13 +160,13 @@ namespace DotaLink.Tests
         }
 
         [Fact]
-        public void ARoomClosedByTheFriendOrExpiredIsTornDownLocally()
+        public async Task ARoomClosedByTheFriendOrExpiredIsTornDownLocally()
         {
             var room = Stands.OpenRoom();
             var app = App.Start("DLP2-" + room.Id + "-" + room.Host);
             app.WaitText("networkLabel", "✓ Твой компьютер подключён · ");
             string nwid = SessionStore.Load().NetworkId;
-            Cabinet(room.Id, room.Guest, "close", new { }).Wait();
+            await Cabinet(room.Id, room.Guest, "close", new { });
             app.WaitText("statusLabel", "Комната завершена. Можно создать новую в кабинете.");
             Assert.False(Stands.NetworkExists(nwid));
             Assert.Empty(Stands.FirewallRules());
