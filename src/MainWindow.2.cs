@@ -96,8 +96,8 @@ namespace DotaLink
                     if (System.Windows.Forms.MessageBox.Show("Завершить текущий сеанс и закрыть DotaLink? Активная игра будет отключена.", "Завершение игры", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != System.Windows.Forms.DialogResult.Yes) return;
                     // The first close is cancelled so that Disconnect can finish asynchronously.
                     // Close() then runs again with closing set, and the check above returns at
-                    // once.
-                    await Act(async () => { await Disconnect(); closing = true; Close(); });
+                    // once, so the timer and the client are released before it.
+                    await Act(async () => { await Disconnect(); closing = true; timer.Stop(); if (api != null) api.Dispose(); Close(); });
                 }
                 else { closing = true; timer.Stop(); if (bridge != null) bridge.Dispose(); if (api != null) api.Dispose(); }
             };
@@ -361,11 +361,12 @@ namespace DotaLink
             try
             {
                 // A snapshot is taken because session may be replaced or cleared during the await.
-                // Each resume compares against this reference and drops stale results.
+                // Each resume compares against this reference and drops stale results, and so does
+                // an action that started during the await, such as Disconnect stopping the bridge.
                 var current = session;
                 var r = await api.Call("/network/" + current.NetworkId, "GET", null);
                 // Returning here still runs the finally block, which clears the polling flag.
-                if (!ReferenceEquals(session, current) || closing) return;
+                if (!ReferenceEquals(session, current) || closing || busy) return;
                 string status = Json.Str(r, "status");
                 string expectedSelf = current.Mode == "host" ? current.HostIP : current.GuestIP;
                 string expectedPeer = current.Mode == "host" ? current.GuestIP : current.HostIP;

@@ -57,10 +57,8 @@ namespace DotaLink {
                             using(var server=new NamedPipeServerStream(PipeName,PipeDirection.In,1,PipeTransmissionMode.Byte,PipeOptions.Asynchronous,1024,1024,security)){
                                 await server.WaitForConnectionAsync(stop.Token);
                                 using(var reader=new StreamReader(server)){
-                                    // A single read of up to 256 characters is taken as the whole
-                                    // link.
-                                    var chars=new char[256];int count=await reader.ReadAsync(chars,0,chars.Length);
-                                    string link=new string(chars,0,count).Trim();
+                                    // The link is read until the second launch closes the pipe.
+                                    string link=(await reader.ReadToEndAsync()).Trim();
                                     if(!window.IsDisposed)window.BeginInvoke(new Action(()=>window.Receive(link)));
                                 }
                             }
