@@ -404,12 +404,12 @@ namespace DotaLink {
       polling=true;
       try{
         try{await Ready();await Sync();}
-        catch(CabinetException api){
-          lastProblem=api.Message;networkReady=false;launch.Enabled=false;
-          Note(api.Message);
+        catch(CabinetException error){
+          lastProblem=error.Message;networkReady=false;launch.Enabled=false;
+          Note(error.Message);
           // For these statuses the network is torn down locally without a close request. Other
           // cabinet errors only show the message and wait for the next tick.
-          if(api.Status==410||api.Status==403||api.Status==401){
+          if(error.Status==410||error.Status==403||error.Status==401){
             try{await Disconnect(false);}catch(Exception x){Note(x.Message);}
           }
         }
