@@ -501,8 +501,8 @@ namespace DotaLink
             {
                 listener.Stop(); throw;
             }
-            var accepting = Task.Run(() => AcceptLoop());
-            var discovery = Task.Run(() => DiscoverLoop());
+            Task.Run(() => AcceptLoop());
+            Task.Run(() => DiscoverLoop());
         }
         /// <summary>
         /// Each accepted client is handed to Forward without awaiting, so accepting continues while
@@ -517,11 +517,9 @@ namespace DotaLink
                 try
                 {
                     incoming = await listener.AcceptTcpClientAsync();
-                    TcpClient client = incoming;
-                    var session = Task.Run(() => Forward(client));
+                    _ = Task.Run(() => Forward(incoming));
                 }
                 catch { if (incoming != null) incoming.Close(); if (stop.IsCancellationRequested) break; }
-                incoming = null;
             }
         }
         /// <summary>

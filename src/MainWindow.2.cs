@@ -53,8 +53,7 @@ namespace DotaLink
 
             var top = new Panel { Dock = DockStyle.Top, Height = 104, Padding = new Padding(24, 18, 24, 10), BackColor = background };
             Controls.Add(top);
-            var titleL = new Label { Text = "DotaLink", Font = new Font("Segoe UI", 24F, FontStyle.Bold), AutoSize = true, Location = new Point(24, 12) };
-            top.Controls.Add(titleL);
+            top.Controls.Add(new Label { Text = "DotaLink", Font = new Font("Segoe UI", 24F, FontStyle.Bold), AutoSize = true, Location = new Point(24, 12) });
             top.Controls.Add(new Label { Text = "СВОЯ КОМАНДА. СВОЯ ИГРА.   /   0.1 beta", ForeColor = muted, AutoSize = true, Location = new Point(27, 61) });
             var zerotier = Button("Установить ZeroTier", (s, e) => OpenURL("https://www.zerotier.com/download/"));
             zerotier.Location = new Point(604, 16); zerotier.Width = 190; top.Controls.Add(zerotier);
@@ -399,7 +398,7 @@ namespace DotaLink
                         // Any ping failure is treated the same as no reply.
                         try { reply = await ping.SendPingAsync(expectedPeer, 1100); } catch { }
                         if (!ReferenceEquals(session, current) || closing) return;
-                        peerLabel.Text = reply != null && reply.Status == IPStatus.Success ? "Друг отвечает · задержка " + reply.RoundtripTime.ToString() + " мс" : "Друг пока не отвечает · дождись его подключения";
+                        peerLabel.Text = reply != null && reply.Status == IPStatus.Success ? "Друг отвечает · задержка " + reply.RoundtripTime + " мс" : "Друг пока не отвечает · дождись его подключения";
                     }
                     if (current.Mode == "host") bridgeLabel.Text = string.IsNullOrEmpty(current.FriendId) ? "Отправь приглашение другу и подтверди код его компьютера." : "Создай игру: Warcraft III → Локальная сеть → Создать игру.";
                 }

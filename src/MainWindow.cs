@@ -491,11 +491,11 @@ namespace DotaLink {
       dialog.Controls.Add(output);
       // If the clipboard cannot be written, the text is selected and focused so it can be copied
       // by hand.
-      var copy=B("Копировать диагностику",18,364,295,(_,__)=>{
+      B("Копировать диагностику",18,364,295,(_,__)=>{
         try{Clipboard.SetText(output.Text);}
         catch{ output.SelectAll(); output.Focus(); }
       },dialog);
-      var close=B("Закрыть",494,364,188,(_,__)=>dialog.Close(),dialog,false);
+      B("Закрыть",494,364,188,(_,__)=>dialog.Close(),dialog,false);
       dialog.ShowDialog(this);
     }
     /// <summary>
