@@ -23,8 +23,8 @@ namespace DotaLink.Tests
     /// display is set, the ZeroTier stand-in on 127.0.0.1:9993 and the friend's on 127.0.0.2:9993,
     /// which put game addresses on lo, the cabinet on 127.0.0.1:8470 (DOTALINK_CABINET names it,
     /// then an address where nothing listens), netsh.exe on PATH with its own rules file, and a
-    /// fresh data folder for the saved session. The README's test command runs the tests in network and process namespaces of their
-    /// own, which end the stand-ins with the run.
+    /// fresh data folder for the saved session. The README's test command runs the tests in network
+    /// and process namespaces of their own, which end the stand-ins with the run.
     /// </summary>
     static class Stands
     {
